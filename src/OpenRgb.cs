@@ -63,7 +63,7 @@ internal sealed class OpenRgb(int port) : IDevice
         {
             long start = reader.BaseStream.Position;
             string name = Text();
-            reader.ReadBytes(4 * 10);
+            reader.ReadBytes(4 * 9);
             reader.ReadBytes(4 * reader.ReadUInt16());
             long end = reader.BaseStream.Position;
             if (name == "Direct") controller.DirectMode = m;
