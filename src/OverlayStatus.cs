@@ -1,7 +1,8 @@
 /*
  * The text of the overlay: the name of the effect in focus, and whether a preview, swatch or the
  * Ctrl+L cycle is overriding gameplay. A ticking effect is shown only in part of its 1.5 s cycle, so
- * its name is held through the rest of the cycle unless an effect of higher priority takes over.
+ * a name that gameplay showed is held through the rest of the cycle unless an effect of higher
+ * priority or an override takes over; an override names exactly what it shows.
  */
 using System.Text.RegularExpressions;
 
@@ -15,8 +16,8 @@ internal sealed class OverlayStatus
 
     public void Update(Effect focus, bool overriding, float now)
     {
+        bool held = !overriding && !this.overriding && Effects.Tick(shown) && now - seen < 1.5f && focus > shown;
         this.overriding = overriding;
-        bool held = Effects.Tick(shown) && now - seen < 1.5f && focus > shown;
         if (!held) shown = focus;
         if (focus == shown) seen = now;
     }

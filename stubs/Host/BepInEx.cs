@@ -85,15 +85,22 @@ namespace BepInEx.Configuration
             IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
             var other => other.ToString()
         };
-        /// <summary>Parses text as the entry's type and sets it, as the settings window and the loader do.</summary>
+        /// <summary>Parses text as the entry's type and sets it, as the settings window and the loader do; text it cannot read keeps the value, with a warning.</summary>
         public void SetSerializedValue(string text)
         {
             Type type = DefaultValue.GetType();
             string[] parts = text.Split(',');
-            BoxedValue = type == typeof(Color) ? ColorUtility.TryParseHtmlString("#" + text.Trim(), out Color c) ? c : throw new FormatException(text)
-                : type == typeof(Vector2) ? new Vector2(float.Parse(parts[0], CultureInfo.InvariantCulture), float.Parse(parts[1], CultureInfo.InvariantCulture))
-                : type.IsEnum ? Enum.Parse(type, text.Trim(), true)
-                : Convert.ChangeType(text.Trim(), type, CultureInfo.InvariantCulture);
+            try
+            {
+                BoxedValue = type == typeof(Color) ? ColorUtility.TryParseHtmlString("#" + text.Trim(), out Color c) ? c : throw new FormatException(text)
+                    : type == typeof(Vector2) ? new Vector2(float.Parse(parts[0], CultureInfo.InvariantCulture), float.Parse(parts[1], CultureInfo.InvariantCulture))
+                    : type.IsEnum ? Enum.Parse(type, text.Trim(), true)
+                    : Convert.ChangeType(text.Trim(), type, CultureInfo.InvariantCulture);
+            }
+            catch (Exception e) when (e is FormatException or InvalidCastException or ArgumentException or OverflowException or IndexOutOfRangeException)
+            {
+                new ManualLogSource("BepInEx").LogWarning($"{Definition.Section}.{Definition.Key}: cannot read \"{text}\"; keeping {GetSerializedValue()}");
+            }
         }
     }
 
@@ -152,7 +159,7 @@ namespace BepInEx.Configuration
                 orphans.Remove((section, key));
                 bool save = SaveOnConfigSet;
                 SaveOnConfigSet = false;
-                try { entry.SetSerializedValue(text); } catch (Exception e) when (e is FormatException or InvalidCastException or ArgumentException or OverflowException) { }
+                entry.SetSerializedValue(text);
                 SaveOnConfigSet = save;
             }
             return entry;

@@ -50,6 +50,7 @@ public sealed class OutputTests
         output.Color = 0x00FF00;
         Until(server, "openrgb: 8 leds #00FF00");
         output.Stop();
+        Until(server, "openrgb: 8 leds #FF0000");
         Assert.Equal(["openrgb: mode Direct", "openrgb: 8 leds #00FF00", "openrgb: mode Static", "openrgb: 8 leds #FF0000"], server.Seen.Take(4));
     }
 
@@ -93,16 +94,21 @@ public sealed class OutputTests
         Assert.Equal(expected.Split(',', StringSplitOptions.RemoveEmptyEntries).Append("dispose"), device.Calls);
     }
 
+    private static int Sends(Recorder device) { lock (device.Calls) return device.Calls.Count(c => c.StartsWith("send")); }
+
     [Fact]
     public void OutputSendsTheNewestColourAndNothingForMinusOne()
     {
         var device = new Recorder(true);
         Output output = Start(device, ReleaseBehavior.ReleaseOnly, 0);
         output.Color = 0x010203;
-        Thread.Sleep(100);
+        int sent;
+        while ((sent = Sends(device)) == 0) Thread.Sleep(10);
         output.Color = -1;
-        Thread.Sleep(1200);
+        // Only a send already under way may follow -1; a resend would come after a second.
+        Thread.Sleep(2500);
         output.Stop();
-        Assert.Equal(["send 010203", "dispose"], device.Calls);
+        Assert.InRange(Sends(device), sent, sent + 1);
+        Assert.Equal(["send 010203", "dispose"], device.Calls.Distinct());
     }
 }
