@@ -102,8 +102,9 @@ public sealed class OutputTests
         var device = new Recorder(true);
         Output output = Start(device, ReleaseBehavior.ReleaseOnly, 0);
         output.Color = 0x010203;
-        int sent;
-        while ((sent = Sends(device)) == 0) Thread.Sleep(10);
+        int sent = 0;
+        for (int i = 0; i < 100 && (sent = Sends(device)) == 0; i++) Thread.Sleep(50);
+        Assert.NotEqual(0, sent);
         output.Color = -1;
         // Only a send already under way may follow -1; a resend would come after a second.
         Thread.Sleep(2500);
