@@ -3,7 +3,8 @@
  * swatches, a reset button and, below them, a hex field and three sliders for the swatch last
  * clicked. EffectRow keeps the selected entry and its hex text between GUI passes, so the editor
  * stays open across frames. Swatch sets the selection, and EditColor writes changes straight back
- * into the colour entries.
+ * into the colour entries. The editor opens from the next pass, as IMGUI lays out only the controls
+ * that its Layout pass drew.
  */
 using System;
 using UnityEngine;
@@ -37,6 +38,7 @@ internal sealed class EffectRow(ConfigEntry<Color> main, ConfigEntry<Color>? acc
     {
         // The setting must be a bool entry; any other type throws here.
         var enabled = (ConfigEntry<bool>)setting;
+        var open = selected != null;
         GUILayout.BeginVertical();
         GUILayout.BeginHorizontal();
         var toggled = GUILayout.Toggle(enabled.Value, enabled.Value ? "On" : "Off", GUILayout.Width(56f));
@@ -51,7 +53,7 @@ internal sealed class EffectRow(ConfigEntry<Color> main, ConfigEntry<Color>? acc
             selected = null;
         }
         GUILayout.EndHorizontal();
-        if (selected != null) EditColor();
+        if (open && selected != null) EditColor();
         GUILayout.EndVertical();
     }
 

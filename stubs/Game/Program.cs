@@ -140,18 +140,26 @@ public sealed class Session : IDisposable
 
     /// <summary>
     /// row EFFECT [click NAME | type NAME TEXT | slide NAME VALUE]...: draws the effect's settings row
-    /// as the settings window does, once with the input and once more to show the result.
+    /// as the settings window does: a Layout pass, one input event with all the input (input that
+    /// reaches no control is lost), then a Layout and a Repaint pass to show the result.
     /// </summary>
     private void Row(string[] w)
     {
         ConfigEntryBase entry = Plugin.Config["Effects", w[1]];
         object tag = entry.Description.Tags.First(t => t.GetType().Name == "ConfigurationManagerAttributes");
         var draw = (Action<ConfigEntryBase>)tag.GetType().GetField("CustomDrawer").GetValue(tag);
+        Event.current = new Event { type = EventType.Layout };
+        draw(entry);
         for (int i = 2; i + 1 < w.Length; i += w[i] == "click" ? 2 : 3) GUI.Queued[w[i] + " " + w[i + 1]] = w[i] == "click" ? "" : w[i + 2];
-        GUI.Drawn.Clear();
+        Event.current = new Event { type = EventType.MouseUp };
         draw(entry);
-        GUI.Drawn.Clear();
-        draw(entry);
+        GUI.Queued.Clear();
+        foreach (EventType type in new[] { EventType.Layout, EventType.Repaint })
+        {
+            GUI.Drawn.Clear();
+            Event.current = new Event { type = type };
+            draw(entry);
+        }
         Console.WriteLine("row: " + string.Join(" | ", GUI.Drawn));
     }
 
@@ -219,7 +227,7 @@ public sealed class Session : IDisposable
         while ((line = Console.ReadLine()) != null)
         {
             try { if (!session.Run(line)) break; }
-            catch (Exception e) when (e is NullReferenceException or IndexOutOfRangeException or FormatException or System.Collections.Generic.KeyNotFoundException or InvalidCastException)
+            catch (Exception e) when (e is NullReferenceException or IndexOutOfRangeException or FormatException or System.Collections.Generic.KeyNotFoundException or InvalidCastException or ArgumentException)
             { Console.WriteLine($"cannot run '{line}': {e.Message}"); }
         }
     }

@@ -3,14 +3,17 @@
  * GUI.Drawn and returns its input unchanged, unless the start queued a click, text or slider value for
  * it in GUI.Queued. A button or toggle is named by its text or tooltip, a text field or slider by the
  * label drawn just before it; a queued name also matches a longer name that goes on after a space.
+ * As in Unity, a Layout event records the layout groups that a pass opens, and any other event that
+ * opens more than were recorded throws.
  */
+using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 
 namespace UnityEngine;
 
-public enum EventType { Layout, Repaint }
+public enum EventType { Layout, Repaint, MouseUp }
 public sealed class Event
 {
     public static Event current { get; set; } = new();
@@ -60,15 +63,25 @@ public static class GUI
 public static class GUILayoutUtility
 {
     public static Rect GetRect(float width, float height, params GUILayoutOption[] options) => new(0, 0, width, height);
+
+    private static Event pass;
+    private static int recorded, opened;
+    /// <summary>Counts a group opened in this pass; a new Event.current starts a new pass.</summary>
+    internal static void Group()
+    {
+        if (pass != Event.current) (pass, opened) = (Event.current, 0);
+        if (Event.current.type == EventType.Layout) recorded = ++opened;
+        else if (++opened > recorded) throw new ArgumentException($"{Event.current.type} opens layout group {opened}, but Layout recorded only {recorded}");
+    }
 }
 
 public static class GUILayout
 {
     public static GUILayoutOption Width(float width) => new();
     public static GUILayoutOption ExpandWidth(bool expand) => new();
-    public static void BeginVertical(params GUILayoutOption[] options) { }
+    public static void BeginVertical(params GUILayoutOption[] options) => GUILayoutUtility.Group();
     public static void EndVertical() { }
-    public static void BeginHorizontal(params GUILayoutOption[] options) { }
+    public static void BeginHorizontal(params GUILayoutOption[] options) => GUILayoutUtility.Group();
     public static void EndHorizontal() { }
     public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.Control("click", text) != null ? !value : value;
     public static bool Button(string text, params GUILayoutOption[] options) => GUI.Control("click", text) != null;

@@ -126,10 +126,10 @@ public sealed class JobTests
     [Fact]
     public void EffectRowEditsAColourWithATwoSecondPreview()
     {
-        string output = Play(null, "join", "frames 2", "row Healthy click Main type Main 0000FF", "frames 2");
+        string output = Play(null, "join", "frames 2", "row Healthy click Main", "row Healthy type Main 0000FF", "frames 2");
         Assert.Contains("type Main # = 0000FF", output);
         Assert.Contains("hud: Healthy / Preview | light #0000FF", LastHud(output));
-        output = Play(null, "join", "frames 2", "row Healthy click Main slide R 255", "wait 2.1");
+        output = Play(null, "join", "frames 2", "row Healthy click Main", "row Healthy slide R 255", "wait 2.1");
         Assert.Contains("hud: Healthy / - | light #FFFF00", LastHud(output));
     }
 
