@@ -184,7 +184,7 @@ public sealed class Session : IDisposable
         foreach (EventType type in new[] { EventType.Layout, EventType.Repaint })
         {
             GUI.Drawn.Clear();
-            Event.current.type = type;
+            Event.current = new Event { type = type };
             Plugin.SendMessage("OnGUI");
         }
         Keyboard.current.lKey.wasPressedThisFrame = false;
