@@ -21,7 +21,7 @@ using Color = UnityEngine.Color;
 
 namespace RunePulseRGB;
 
-[BepInPlugin("dallara.valheim.runepulsergb", "RunePulseRGB", "0.6.0")]
+[BepInPlugin(PluginId, "RunePulseRGB", PluginVersion)]
 public sealed class Plugin : BaseUnityPlugin
 {
     public const string PluginId = "dallara.valheim.runepulsergb";
