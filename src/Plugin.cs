@@ -376,8 +376,8 @@ public sealed class Plugin : BaseUnityPlugin
     /// </summary>
     private ConfigEntry<Color> BindColor(Effect effect, int rgb, bool secondary)
     {
-        Color32 color32 = new((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb, 255);
-        ConfigEntry<Color> entry = Config.Bind("Colors", effect + (secondary ? " Accent" : ""), (Color)color32,
+        ConfigEntry<Color> entry = Config.Bind("Colors", effect + (secondary ? " Accent" : ""),
+            (Color)new Color32((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb, 255),
             new ConfigDescription((secondary ? "Second color of the transition." :
                 (effect is Effect.BossDefeated or Effect.Biome ? "Starting hue of the rainbow." : "Main color or pulse peak."))
                 + " Changes preview for two seconds. Alpha is ignored.", null, new ConfigurationManagerAttributes { Browsable = false }));
