@@ -500,7 +500,7 @@ public sealed class Plugin : BaseUnityPlugin
     /// Last icon size, list width and font applied in vertical layout; PlaceVertical rebuilds the
     /// layout only when this changes.
     /// </summary>
-    private (float indicator, float panel, float font) verticalStyle;
+    private (float icon, float width, float font) verticalStyle;
     private float templateFont;
     private const string MinimalId = "randyknapp.mods.minimalstatuseffects";
 
