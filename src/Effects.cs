@@ -141,8 +141,8 @@ internal sealed class Effects
         {
             // The background is the first visible effect after Wet in enum order, or black when
             // there is none.
-            var s = FirstVisible(now, (int)Effect.Wet + 1);
-            int background = s == 0 ? 0 : Color(s, now - start[(int)s], comfort, Reduced);
+            var behind = FirstVisible(now, (int)Effect.Wet + 1);
+            int background = behind == Effect.None ? 0 : Color(behind, now - start[(int)behind], comfort, Reduced);
             return WeatherTint(effect, background, now - start[(int)effect]);
         }
         return Color(effect, now - start[(int)effect], comfort, Reduced);
