@@ -154,13 +154,19 @@ public sealed class Session : IDisposable
         Event.current = new Event { type = EventType.MouseUp };
         draw(entry);
         GUI.Queued.Clear();
+        LayoutAndRepaint(() => draw(entry));
+        Console.WriteLine("row: " + string.Join(" | ", GUI.Drawn));
+    }
+
+    /// <summary>Runs draw in a Layout and then a Repaint pass, each with a new event, so GUI.Drawn holds what Repaint showed.</summary>
+    private static void LayoutAndRepaint(Action draw)
+    {
         foreach (EventType type in new[] { EventType.Layout, EventType.Repaint })
         {
             GUI.Drawn.Clear();
             Event.current = new Event { type = type };
-            draw(entry);
+            draw();
         }
-        Console.WriteLine("row: " + string.Join(" | ", GUI.Drawn));
     }
 
     private static string Hex(Color color) => "#" + ColorUtility.ToHtmlStringRGB(color);
@@ -181,12 +187,7 @@ public sealed class Session : IDisposable
         }
         Plugin.SendMessage("Update");
         Plugin.SendMessage("LateUpdate");
-        foreach (EventType type in new[] { EventType.Layout, EventType.Repaint })
-        {
-            GUI.Drawn.Clear();
-            Event.current = new Event { type = type };
-            Plugin.SendMessage("OnGUI");
-        }
+        LayoutAndRepaint(() => Plugin.SendMessage("OnGUI"));
         Keyboard.current.lKey.wasPressedThisFrame = false;
         Keyboard.current.ctrlKey.isPressed = false;
         Show(ref lastPanel, GUI.Drawn.Count == 0 ? "" : "panel: " + string.Join(" | ", GUI.Drawn));
